@@ -404,7 +404,7 @@ namespace Arauto
                 // ZRoutedRpc.instance is a different object from the one recorded.
                 if (ZRoutedRpc.instance != null && _rpcRegistered != ZRoutedRpc.instance && ZNet.instance != null && ZNet.instance.IsServer())
                 {
-                    ZRoutedRpc.instance.Register<string, string, string>("LANMEREL_Arauto_Morte", Server.OnDeathRpc);
+                    ZRoutedRpc.instance.Register<string, string, string>(Deaths.Rpc, Server.OnDeathRpc);
                     _rpcRegistered = ZRoutedRpc.instance;
                 }
                 // With the default 20 the limit is 1200 s after the log line; 0 or less fires at
