@@ -43,7 +43,7 @@ public class ZDOMan
 {
     public static ZDOMan instance;
     private readonly Dictionary<ZDOID, ZDO> _objects = new Dictionary<ZDOID, ZDO>();
-    private uint _next;
+    private static uint _next;   // ids never repeat, as the game's do within a run
     public ZDOMan() { instance = this; }
     public ZDO CreateNewZDO(Vector3 position, int prefab)
     {
