@@ -179,14 +179,18 @@ namespace Arauto.Tests
             Assert.Equal("Arauto", post.Username);
         }
 
-        [Fact]
-        public void CreatureNamesComeInTheChosenLanguage()
+        [Theory]
+        [InlineData("Portuguese_Brazilian", "Trol")]
+        [InlineData("", "Troll")]
+        [InlineData("English", "Troll")]
+        [InlineData("Klingon", "Troll")]
+        public void CreatureNamesComeInTheChosenLanguageOrTheServers(string language, string name)
         {
-            var host = Start("[Mortes]\nEnemyHit = %PLAYER_NAME% foi morto por %ENEMY%.\n");
+            var host = Start("[Mortes]\nEnemyHit = %PLAYER_NAME% foi morto por %ENEMY%.\nIdiomaDosNomes = " + language + "\n");
             var ana = host.Join("Ana", Home);
             host.Die(ana, host.Spawn(host.TrollPrefab, Home).m_uid, HitData.HitType.EnemyHit);
             host.Frames(2);
-            Wait("-# 💀 Ana foi morto por Trol.");
+            Wait("-# 💀 Ana foi morto por " + name + ".");
         }
 
         [Fact]

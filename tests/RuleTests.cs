@@ -1,4 +1,4 @@
-// The rules that the jobs rest on: death phrases and causes, time stamps, save lines, languages, readiness and silence.
+// The rules that the jobs rest on: death phrases and causes, time stamps, save lines, readiness and silence.
 using System.IO;
 using System.Linq;
 using Arauto.Example;
@@ -72,7 +72,7 @@ namespace Arauto.Tests
             host.Frames(3);
             host.Respawn(ana, Home);
             host.Frames(1);
-            var text = Wait("-# 💀 Fall algo");
+            Wait("-# 💀 Fall algo");
             Assert.Equal(1, Count(Quiet(), "💀"));
         }
 
@@ -94,19 +94,6 @@ namespace Arauto.Tests
             host.Net.SaveWorld(false);
             host.Frames(1);
             Assert.Equal(2, Count(Quiet(), "💾"));
-        }
-
-        [Theory]
-        [InlineData("")]
-        [InlineData("English")]
-        [InlineData("Klingon")]
-        public void CreatureNamesFallBackToTheServersLanguage(string language)
-        {
-            var host = Start(CausePhrases + "IdiomaDosNomes = " + language + "\n");
-            var ana = host.Join("Ana", Home);
-            host.Die(ana, host.Spawn(host.TrollPrefab, Home).m_uid, HitData.HitType.EnemyHit);
-            host.Frames(2);
-            Wait("-# 💀 EnemyHit Troll");
         }
 
         [Fact]
