@@ -25,7 +25,7 @@ namespace Arauto.Example
 
         private readonly HttpListener _http = new HttpListener();
         private readonly Dictionary<string, string> _messages = new Dictionary<string, string>();
-        public readonly List<Call> Calls = new List<Call>();
+        private readonly List<Call> _calls = new List<Call>();
         public event Action<Call> Received;
         public string Url { get; }
 
@@ -41,8 +41,11 @@ namespace Arauto.Example
             _http.BeginGetContext(Answer, null);
         }
 
+        /// <summary>Every call so far, oldest first.</summary>
+        public List<Call> Calls { get { lock (_calls) return new List<Call>(_calls); } }
+
         /// <summary>The messages' contents, oldest first.</summary>
-        public List<string> Messages { get { lock (Calls) return new List<string>(_messages.Values); } }
+        public List<string> Messages { get { lock (_calls) return new List<string>(_messages.Values); } }
 
         private void Answer(IAsyncResult ar)
         {
@@ -56,7 +59,7 @@ namespace Arauto.Example
                 Username = json.TryGetProperty("username", out var u) ? u.GetString() : null,
             };
             var path = ctx.Request.Url.AbsolutePath;
-            lock (Calls)
+            lock (_calls)
             {
                 if (call.Method == "POST") call.Id = (_messages.Count + 1).ToString();
                 else call.Id = path.Substring(path.LastIndexOf('/') + 1);
@@ -69,7 +72,7 @@ namespace Arauto.Example
                     call.Added = call.Content.Substring(call.Content.LastIndexOf('\n', Math.Min(same, call.Content.Length - 1)) + 1);
                     _messages[call.Id] = call.Content;
                 }
-                Calls.Add(call);
+                _calls.Add(call);
             }
             Received?.Invoke(call);
             var reply = Encoding.UTF8.GetBytes("{\"id\":\"" + call.Id + "\",\"content\":" + JsonSerializer.Serialize(call.Content) + "}");
@@ -83,7 +86,7 @@ namespace Arauto.Example
         {
             for (int seen = -1; seen != Count;) { seen = Count; Thread.Sleep(ms); }
         }
-        private int Count { get { lock (Calls) return Calls.Count; } }
+        private int Count { get { lock (_calls) return _calls.Count; } }
 
         public void Dispose() { _http.Close(); }
     }

@@ -126,9 +126,8 @@ namespace Arauto.Tests
             host.Net.SaveWorld(false);
             Wait("💾");
             host.Net.SaveWorld(false);
-            host.Frames(1);
-            Assert.Equal(2, Discord.Calls.Count(c => c.Content.EndsWith("-# 💾 Jogo salvo")));
             Assert.Equal(1, Count(Quiet(), "💾"));
+            Assert.Equal(2, Discord.Calls.Count(c => c.Content.EndsWith("-# 💾 Jogo salvo")));
         }
 
         [Fact]
