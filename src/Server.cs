@@ -4,8 +4,8 @@
  * LastCharacter and DeathReported are keyed by peer uid and shared by the character-ID, disconnect
  * and death paths: the first non-empty character means a join, and a later different one means a
  * death unless a report arrived within 600 s. PollDay and PollEvent do nothing by themselves and
- * must be called repeatedly from outside. _stopping is set once by the Shutdown prefix, then
- * silences save notices and lets the OnDestroy postfix send the stopped notice.
+ * must be called repeatedly from outside. _stopping is set by the Shutdown prefix, then
+ * silences save notices and lets the OnDestroy postfix send the stopped notice and clear it.
  */
 using System;
 using System.Collections.Generic;
@@ -22,7 +22,7 @@ namespace Arauto
     internal static class Server
     {
         /// <summary>
-        /// Once true, SaveWorldPatch stays silent and OnDestroyPatch sends the stopped notice.
+        /// While true, SaveWorldPatch stays silent; OnDestroyPatch sends the stopped notice and clears it.
         /// </summary>
         private static bool _stopping;
         /// <summary>
@@ -295,6 +295,7 @@ namespace Arauto
                 // na sequência: o Update da fila nunca mais roda, e o ponto da
                 // parada sumia. O OnDestroy corre antes, já na thread principal.
                 if (!_stopping) return;
+                _stopping = false;
                 Plugin.Instance.ServerStopped();
             }
         }

@@ -150,6 +150,10 @@ namespace Arauto.Tests
             var text = Channel;
             Assert.EndsWith("-# Servidor está parando... 🤚\n-# Servidor está parado 🔴", text);
             Assert.DoesNotContain("💾", text);
+            // The same process then hosts another world, whose saves are announced, and then joins one as a client.
+            new ZNet(true).SaveWorld(false);
+            new ZNet(false).OnDestroy();
+            Assert.Equal(1, Count(Wait("💾"), "parado"));
         }
 
         [Fact]
