@@ -44,7 +44,7 @@ namespace Arauto
         /// </summary>
         private Webhook _webhook;
 
-        // §New mensagens: um ConfigEntry<bool> "Ligar" e um ConfigEntry<string> (o texto) por tipo
+        // Mensagens: um ConfigEntry<bool> "Ligar" e um ConfigEntry<string> (o texto) por tipo
         private void Msg(string section, string key, string def, string desc, string descEn)
         {
             // Every switch lives in the single "Ligar" section keyed only by key, so keys must be
@@ -88,7 +88,7 @@ namespace Arauto
         private static readonly Regex MarkdownStart = new Regex(@"^\s*(#{1,3}\s+|-#\s+|>\s+)?");
 
         // Cada linha de todas as mensagens sai em letra pequena e começa com o horário dinâmico do Discord.
-        // "Marcadores de data" em {@link https://discord.com/developers/docs/reference#message-formatting}.
+        // "Marcadores de data" em https://discord.com/developers/docs/reference#message-formatting.
         private string Stamp(string t)
         {
             // Drops that prefix so the line carries only the -# added below; e.g. "## Oi" becomes
@@ -155,13 +155,12 @@ namespace Arauto
             _username = Config.Bind("Webhook", "Nome", "", "Nome exibido nas mensagens. Vazio = o nome do próprio webhook.\nName shown on the messages. Empty = the webhook's own name.");
             _time = Config.Bind("Webhook", "Hora", "t", "Todas as mensagens vão sendo acrescentadas, uma por linha, na última mensagem do Arauto; uma nova só sai quando passa do limite do Discord (2000 caracteres). Cada linha sai em letra pequena (-#) e começa com o horário (dinâmico do Discord, no fuso de quem lê) neste formato: t = 16:20, T = 16:20:30, f = data e hora, d = data, R = \"há 2 minutos\". Vazio = sem horário.\nAll messages are appended, one per line, to Arauto's last message; a new one is only sent past Discord's limit (2000 characters). Each line is in small text (-#) and starts with the time (Discord dynamic timestamp, in the reader's time zone) in this format: t = 16:20, T = 16:20:30, f = date and time, d = date, R = \"2 minutes ago\". Empty = no time.");
 
-            // §Mensagens canônicas: o valor default é o legado corrigido; o bloco abaixo migra saves que ainda tinham o legado
-            const string EnS = "Server process started.", EnSL = "World ready to play (with Voxheim: when it finishes loading).", EnSP = "Shutdown started.", EnSPL = "Shutdown finished (world already saved).", EnSA = "World saved. If nothing happened since the previous save, its line is replaced by this one (with the new time) instead of adding another.";
-            Msg("Servidor", "Iniciando", "Servidor iniciando... ⏳", "Processo do servidor começou.", EnS);
-            Msg("Servidor", "Iniciado", "Servidor iniciado ✅", "Mundo pronto para jogar (com o Voxheim: quando ele termina de carregar).", EnSL);
-            Msg("Servidor", "Parando", "Servidor está parando... 🤚", "Desligamento começou.", EnSP);
-            Msg("Servidor", "Parado", "Servidor está parado 🔴", "Desligamento terminou (mundo já salvo).", EnSPL);
-            Msg("Servidor", "Salvamento", "💾 Jogo salvo", "Mundo salvo. Se nada aconteceu desde o salvamento anterior, a linha dele é substituída por esta (com o horário novo) em vez de acrescentar outra.", EnSA);
+            // Mensagens canônicas: o valor default é o legado corrigido; o bloco abaixo migra saves que ainda tinham o legado
+            Msg("Servidor", "Iniciando", "Servidor iniciando... ⏳", "Processo do servidor começou.", "Server process started.");
+            Msg("Servidor", "Iniciado", "Servidor iniciado ✅", "Mundo pronto para jogar (com o Voxheim: quando ele termina de carregar).", "World ready to play (with Voxheim: when it finishes loading).");
+            Msg("Servidor", "Parando", "Servidor está parando... 🤚", "Desligamento começou.", "Shutdown started.");
+            Msg("Servidor", "Parado", "Servidor está parado 🔴", "Desligamento terminou (mundo já salvo).", "Shutdown finished (world already saved).");
+            Msg("Servidor", "Salvamento", "💾 Jogo salvo", "Mundo salvo. Se nada aconteceu desde o salvamento anterior, a linha dele é substituída por esta (com o horário novo) em vez de acrescentar outra.", "World saved. If nothing happened since the previous save, its line is replaced by this one (with the new time) instead of adding another.");
             Msg("Servidor", "NovoDia", "🌅 %DAY_NUMBER%", "Começo de um novo dia no jogo. %DAY_NUMBER% = número do dia.", "Start of a new in-game day. %DAY_NUMBER% = day number.");
             Msg("Jogadores", "Entrada", "👋 %PLAYER_NAME% CHEGOU!", "Jogador entrou no mundo.", "Player joined the world.");
             Msg("Jogadores", "Saida", "💤 %PLAYER_NAME% PARTIU!", "Jogador saiu.", "Player left.");
@@ -201,7 +200,7 @@ namespace Arauto
             BepInEx.Logging.Logger.Listeners.Add(new ReadyListener(this));
             Logger.LogInfo(Name + " " + Version + " carregado (" + (_isDedicated ? "servidor dedicado" : "cliente") + "; webhook " + (_webhook.Configured ? "configurado" : "vazio") + ").");
             // Sent before readiness; "Iniciado" follows later from MarkReady.
-            if (_isDedicated) Announce("Iniciando");   // §ready-signals: o processo do servidor começou
+            if (_isDedicated) Announce("Iniciando");   // o processo do servidor começou
         }
 
         // Valores padrão antigos (com cabeçalhos markdown); quem ainda os tem passa para os novos
@@ -240,7 +239,7 @@ namespace Arauto
             catch { return true; }
         }
 
-        // §config manual: relê a cada 2s sem reiniciar. Uma edição só vale depois de 2 leituras iguais (~4s);
+        // Config manual: relê a cada 2s sem reiniciar. Uma edição só vale depois de 2 leituras iguais (~4s);
         // se outro mod regravar o arquivo por cima ao reler, a edição é gravada de volta.
         // Troca da URL ou do nome do webhook reinicia as mensagens do webhook.
         private (DateTime, long) _cfgStamp, _cfgPending;
@@ -348,7 +347,7 @@ namespace Arauto
             try { return Localization.instance != null ? Localization.instance.Localize(token) : token; } catch { return token; }
         }
 
-        // §ready-signals: anuncia "Iniciado" uma única vez, só no servidor dedicado. Sinais: "Opened Steam server" no log
+        // Prontidão: anuncia "Iniciado" uma única vez, só no servidor dedicado. Sinais: "Opened Steam server" no log
         // (sem o Voxheim), a mensagem de "terrain authority" do Voxheim, ou o tempo máximo de espera.
         private void MarkReady(string why)
         {
@@ -376,7 +375,7 @@ namespace Arauto
             Announce("NovoDia", ("%DAY_NUMBER%", day.ToString(System.Globalization.CultureInfo.InvariantCulture)));
         }
 
-        // §shutdown-flush: na saída, a mensagem é enviada na hora, com teto de 5 s
+        // Desligamento: na saída, a mensagem é enviada na hora, com teto de 5 s
         internal void ServerStopping() { var t = Text("Parando"); if (t != null) _webhook.SendNow(Stamp(t), 5000); }
         /// <summary>
         /// Both shutdown messages use SendNow with a 5000 ms cap instead of Announce's Send.
