@@ -168,9 +168,9 @@ namespace Arauto
                     // A hit counts only if it landed within 30 seconds of the death, e.g. hit at
                     // 100s and death at 125s sends the hit type, while death at 140s sends an
                     // empty cause, which Text turns into Generico.
-                    bool so = Time.time - _lastTime < 30f;
-                    string cause = so ? _lastType.ToString() : "";
-                    string enemy = so ? (_lastEnemy ?? "") : "";
+                    bool recent = Time.time - _lastTime < 30f;
+                    string cause = recent ? _lastType.ToString() : "";
+                    string enemy = recent ? (_lastEnemy ?? "") : "";
                     // The argument order (cause, enemy, player name) must match the order the
                     // receiver reads.
                     ZRoutedRpc.instance.InvokeRoutedRPC(Rpc, cause, enemy, __instance.GetPlayerName());

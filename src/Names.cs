@@ -35,18 +35,18 @@ namespace Arauto
         internal static string Localize(string token)
         {
             if (string.IsNullOrEmpty(token)) return "";
-            string en = ServerText(token);
+            string serverText = ServerText(token);
             var table = Table();
-            if (table == null) return en;
+            if (table == null) return serverText;
             try
             {
                 string local = table.Localize(token);
                 // A blank result, or one that still contains '$', is treated as untranslated and
                 // replaced by the server's text.
-                if (string.IsNullOrWhiteSpace(local) || local.IndexOf('$') >= 0) return en;
+                if (string.IsNullOrWhiteSpace(local) || local.IndexOf('$') >= 0) return serverText;
                 return local;
             }
-            catch { return en; }
+            catch { return serverText; }
         }
 
         // nome no idioma do servidor; sem tradução disponível, o próprio token
